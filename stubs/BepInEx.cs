@@ -89,10 +89,11 @@ namespace BepInEx.Configuration
             foreach (string raw in File.ReadAllLines(path))
             {
                 string line = raw.Trim();
+                int equals = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]"))
-                    section = line.Substring(1, line.Length - 2);
-                else if (!line.StartsWith("#") && line.Contains('='))
-                    _written[(section, line.Substring(0, line.IndexOf('=')).Trim())] = line.Substring(line.IndexOf('=') + 1).Trim();
+                    section = line[1..^1];
+                else if (!line.StartsWith("#") && equals > 0)
+                    _written[(section, line[..equals].Trim())] = line[(equals + 1)..].Trim();
             }
         }
 

@@ -2,6 +2,7 @@
 // starting values, plus Engine, which runs the frames that the real engine runs. Not the real engine.
 using System.Collections.Generic;
 using System.Reflection;
+using Unity.Jobs.LowLevel.Unsafe;
 
 namespace UnityEngine
 {
@@ -81,7 +82,7 @@ namespace UnityEngine
             Components.Clear();
             Application.Reset();
             QualitySettings.Reset();
-            Unity.Jobs.LowLevel.Unsafe.JobsUtility.JobWorkerCount = Unity.Jobs.LowLevel.Unsafe.JobsUtility.JobWorkerMaximumCount;
+            JobsUtility.JobWorkerCount = JobsUtility.JobWorkerMaximumCount;
         }
     }
 }
