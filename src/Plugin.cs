@@ -119,6 +119,11 @@ namespace PerfKit
         private int _baseTextureLimit = -1;
         private bool _appliedOnce;
 
+        // IL2CPP 注入类型必须有这个构造函数
+        public Applier(IntPtr ptr) : base(ptr)
+        {
+        }
+
         private void Update()
         {
             _timer += Time.deltaTime;

@@ -45,9 +45,10 @@ namespace BepInEx.Unity.IL2CPP
 
         public abstract void Load();
 
-        public T AddComponent<T>() where T : MonoBehaviour, new()
+        public T AddComponent<T>() where T : MonoBehaviour
         {
-            var component = new T();
+            // IL2CPP makes the managed side of an injected component through its (IntPtr) constructor
+            var component = (T)Activator.CreateInstance(typeof(T), IntPtr.Zero)!;
             Engine.Components.Add(component);
             return component;
         }

@@ -12,6 +12,13 @@ namespace UnityEngine
 
     public class MonoBehaviour
     {
+        public MonoBehaviour()
+        {
+        }
+
+        public MonoBehaviour(System.IntPtr pointer)
+        {
+        }
     }
 
     public static class Time
