@@ -12,10 +12,6 @@ namespace UnityEngine
 
     public class MonoBehaviour
     {
-        public MonoBehaviour()
-        {
-        }
-
         public MonoBehaviour(System.IntPtr pointer)
         {
         }
